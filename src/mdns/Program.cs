@@ -83,12 +83,13 @@ namespace mdns {
 
 		private static void SetLANStatus() {
 			try {
+				bool available = useLXI() || System.Net.NetworkInformation.NetworkInterface.GetIsNetworkAvailable();
 				using (RegistryKey key = Registry.LocalMachine) {
 					using (RegistryKey subkey = key.CreateSubKey(@"Software\Keysight\Network Analyzer\LXI")) {
 						if (subkey != null) {
 							// The else branch writes the value name "IPaddress" while the other
 							// branch writes "IPAddress", and leaves MacAddress unchanged.
-							if (useLXI() || System.Net.NetworkInformation.NetworkInterface.GetIsNetworkAvailable()) {
+							if (available) {
 								string lanStatus = LanStatusManager.CurrentLanStatus.ToString();
 								subkey.SetValue("LANStatus", lanStatus);
 
