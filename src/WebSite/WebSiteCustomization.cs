@@ -29,17 +29,15 @@ namespace WebSite {
         /// the field default.
         /// </summary>
         private static string GetVNAInfoFromRegistry_String(string subkey, string value_name) {
-#pragma warning disable 0219
 			string ret = "";
-			using (RegistryKey HkeyCopyrightKey = Registry.LocalMachine.OpenSubKey(subkey)) {
+			using (RegistryKey key = Registry.LocalMachine.OpenSubKey(subkey)) {
 				try {
-					ret = HkeyCopyrightKey.GetValue(value_name).ToString();
+					ret = key.GetValue(value_name).ToString();
 				} catch (Exception e) {
 					throw e;
 				}
 			}
 			return ret;
-#pragma warning restore 0219
         }
 
         /// <summary>
