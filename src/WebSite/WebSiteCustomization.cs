@@ -115,34 +115,26 @@ namespace WebSite {
 				
 				ldm.IsInstrument = true;
 
-				string inst_model = m_ModelName;
-				string inf_type = m_instrument_type;
-				int usbcode = m_usb_prod_id;
-				string extensions = m_ext_functions;
-				string manf = m_Manufacturer;
-				string firmware = m_FirmwareRevision;
-				string serial = m_SerialNumber;
-
-				ldm.FirmwareRevision = firmware;
-				ldm.ModelName = inst_model;
-				ldm.InstrumentType = inf_type;
+				ldm.FirmwareRevision = m_FirmwareRevision;
+				ldm.ModelName = m_ModelName;
+				ldm.InstrumentType = m_instrument_type;
 
 				ldm.IsLxiCompliant = true;
 				ldm.LxiClass = "C";
-				ldm.LxiExtensions = extensions;
+				ldm.LxiExtensions = m_ext_functions;
 				ldm.LxiVersion = "1.5 LXI Device Specification 2016";
 				ldm.LxiVersionNumber = 1.5;
 
 				// LxiExtensions and ModelName are assigned twice with the same values; the repeat
 				// has no extra effect.
-				ldm.LxiExtensions = extensions;
-				ldm.Manufacturer = manf;
-				ldm.ModelName = inst_model;
-				ldm.SerialNumber = serial;
+				ldm.LxiExtensions = m_ext_functions;
+				ldm.Manufacturer = m_Manufacturer;
+				ldm.ModelName = m_ModelName;
+				ldm.SerialNumber = m_SerialNumber;
 				ldm.SupportsGpib = true;
 				ldm.SupportsScpi = true;
 				ldm.SupportsUsb = true;
-				ldm.UsbModelCode = usbcode;
+				ldm.UsbModelCode = m_usb_prod_id;
 			} catch (Exception) { }
 		}
 
@@ -163,8 +155,6 @@ namespace WebSite {
 			// file is produced.
 			fragment = System.IO.Path.Combine(m_ProgData_LXI_dir, "Web.Config");
 
-			string inst_model = m_ModelName;
-			string top_header = m_top_banner;
 			string sup_adder = "http://www.vendor.example/support/" + m_ModelName;
 			string prod_adder = "http://www.vendor.example/products/" + m_ModelName;
 			string manual_adder = "http://www.vendor.example/manuals/" + m_ModelName;
@@ -176,8 +166,8 @@ namespace WebSite {
 					file.WriteLine("<?xml version=\"1.0\" encoding=\"utf-8\"?>");
 					file.WriteLine("<appSettings>");
 					file.WriteLine("<add key = \"lxi:CopyrightYears\" value = \"2017\" />");
-					file.WriteLine("<add key = \"lxi:HeaderName\" value = \"" + top_header + "\" />");
-					file.WriteLine("<add key = \"lxi:InstrumentName\" value = \"" + inst_model + "\" />");
+					file.WriteLine("<add key = \"lxi:HeaderName\" value = \"" + m_top_banner + "\" />");
+					file.WriteLine("<add key = \"lxi:InstrumentName\" value = \"" + m_ModelName + "\" />");
 					file.WriteLine("<add key = \"lxi:InstrumentImagePath\" value = \"" + image_name + "\" />");
 					file.WriteLine("<add key = \"lxi:InstrumentIdentifyImagePath\" value = \"" + image_name + "\" />");
 					file.WriteLine("<add key = \"lxi:InstrumentIOPredefinedCommands\" value = \"[&quot;*IDN?&quot;,&quot;*CLS&quot;,&quot;*OPC?&quot;,&quot;*RST&quot;,&quot;*STB?&quot;,&quot;SEPARATOR&quot;,&quot;:SYSTem:ERRor?&quot;]\" />");
