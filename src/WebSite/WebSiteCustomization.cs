@@ -155,9 +155,9 @@ namespace WebSite {
 			// file is produced.
 			fragment = System.IO.Path.Combine(m_ProgData_LXI_dir, "Web.Config");
 
-			string sup_adder = "http://www.vendor.example/support/" + m_ModelName;
-			string prod_adder = "http://www.vendor.example/products/" + m_ModelName;
-			string manual_adder = "http://www.vendor.example/manuals/" + m_ModelName;
+			string support_address = "http://www.vendor.example/support/" + m_ModelName;
+			string product_address = "http://www.vendor.example/products/" + m_ModelName;
+			string manual_address = "http://www.vendor.example/manuals/" + m_ModelName;
 
 			// Write the string to a file.
 			try {
@@ -175,7 +175,7 @@ namespace WebSite {
 					file.WriteLine("<add key = \"lxi:InstrumentIOSupportsTcpipControl\" value = \"true\" />");
 					file.WriteLine("<add key = \"lxi:NavBarLinks\" value = '[{\"Text\":\"Control Instrument\", \"Controller\":\"InstrumentIO\"}, {\"Text\":\"Get Image\", \"Controller\":\"GetImage\"}, {\"Text\":\"Transfer Data\", \"Controller\":\"TransferData\"}, {\"Text\":\"Save / Recall\", \"Controller\":\"SaveRecall\"}]' />");
 					file.WriteLine("<add key = \"lxi:NavBarMoreLinks\" value = \"[]\" />");
-					file.WriteLine("<add key = \"lxi:ProductLinks\" value = '[{\"Text\":\"Documents\", \"Url\":\"" + manual_adder + "\"},{\"Text\":\"Support\", \"Url\":\"" + sup_adder + "\"},{\"Text\":\"Product\", \"Url\":\"" + prod_adder + "\"}]' />");
+					file.WriteLine("<add key = \"lxi:ProductLinks\" value = '[{\"Text\":\"Documents\", \"Url\":\"" + manual_address + "\"},{\"Text\":\"Support\", \"Url\":\"" + support_address + "\"},{\"Text\":\"Product\", \"Url\":\"" + product_address + "\"}]' />");
 					file.WriteLine("</appSettings>");
 
 				}

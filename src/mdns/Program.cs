@@ -23,8 +23,8 @@ namespace mdns {
 			// Set the port
 			try { 
 				int hislip_port_number = MdnsMediator.Instance.HISlipPortNumber;
-				Process[] pn = Process.GetProcessesByName("835x");
-				if (pn.Length > 0) {
+				Process[] processes = Process.GetProcessesByName("835x");
+				if (processes.Length > 0) {
 					Type type = Type.GetTypeFromProgID("Agilentpna835x.Application", true);
 					object application = Activator.CreateInstance(type);
 					object iocfg = application.GetType().InvokeMember("IOConfiguration", BindingFlags.GetProperty, null, application, null);
@@ -113,8 +113,8 @@ namespace mdns {
 
 		private static void SetLxiIdentifyStateOnPNA(bool state) {
 			try {
-				Process[] pn = Process.GetProcessesByName("835x");
-				if (pn.Length > 0) {
+				Process[] processes = Process.GetProcessesByName("835x");
+				if (processes.Length > 0) {
 					Type type = Type.GetTypeFromProgID("Agilentpna835x.Application", true);
 					object application = Activator.CreateInstance(type);
 					application.GetType().InvokeMember("LXIDeviceIDState", BindingFlags.SetProperty, null, application, new object[] { state });
