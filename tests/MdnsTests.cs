@@ -104,7 +104,7 @@ namespace Tests {
 		}
 
 		[Fact]
-		public void Job1_StartPublishesIdentityToWebConfigAndDataManager() {
+		public void StartPublishesIdentityToWebConfigAndDataManager() {
 			SetIdentity();
 			SetValues("LXI", "Model", "N5222B-201");
 
@@ -121,7 +121,7 @@ namespace Tests {
 		}
 
 		[Fact]
-		public void Job2_StartReportsLanStatusAndAddresses() {
+		public void StartReportsLanStatusAndAddresses() {
 			WhileRunning(output => {
 				NetworkConfiguration found = new NetworkConfiguration();
 				found.Retrieve();
@@ -131,7 +131,7 @@ namespace Tests {
 		}
 
 		[Fact]
-		public void Job3_ServicesAdvertisedWithHiSlipPortUntilTheMutexIsReleased() {
+		public void ServicesAdvertisedWithHiSlipPortUntilTheMutexIsReleased() {
 			SetValues("Server Port Numbers", "HiSlip Server", 5025);
 
 			string all = WhileRunning(output => Assert.DoesNotContain("unregistered", output.ToString()));
@@ -143,7 +143,7 @@ namespace Tests {
 		}
 
 		[Fact]
-		public void Job4_LanStatusChangesAreWrittenAgain() {
+		public void LanStatusChangesAreWrittenAgain() {
 			WhileRunning(output => {
 				LanStatusManager.CurrentLanStatus = LanStatus.Identify;
 				Assert.Equal("Identify", Lxi("LANStatus"));
@@ -153,7 +153,7 @@ namespace Tests {
 		}
 
 		[Fact]
-		public void Job5_WithoutCclTheLanStatusIsPolled() {
+		public void WithoutCclTheLanStatusIsPolled() {
 			SetValues("LXI", "UseCCLForLanStatus", 0);
 
 			WhileRunning(output => {
@@ -167,7 +167,7 @@ namespace Tests {
 		}
 
 		[Fact]
-		public void Job7_DescResetBuildsTheDescriptionFromTheIdentity() {
+		public void DescResetBuildsTheDescriptionFromTheIdentity() {
 			SetIdentity();
 
 			Run("/desc_reset");
@@ -176,7 +176,7 @@ namespace Tests {
 		}
 
 		[Fact]
-		public void Job8_FactoryResetComesAfterTheIdentityIsPublished() {
+		public void FactoryResetComesAfterTheIdentityIsPublished() {
 			SetIdentity();
 
 			Run("-FACTORY");
@@ -185,7 +185,7 @@ namespace Tests {
 		}
 
 		[Fact]
-		public void Job9_LxiResetResetsTheDescriptionAndKeepsTheIdentity() {
+		public void LxiResetResetsTheDescriptionAndKeepsTheIdentity() {
 			SetIdentity();
 			LxiDataManager.Instance.Description = "Bench 3";
 
